@@ -94,7 +94,11 @@ public class ProgramTests : IDisposable
     {
         Start();
         string page = null;
-        Until(() => (page = http.GetAsync(AppSettings.webconfig["Listener:Address"] + "any/page").ContinueWith(t => t.IsFaulted ? null : t.Result.Content.ReadAsStringAsync().Result).Result) != null);
+        Until(() =>
+        {
+            try { page = http.GetStringAsync(AppSettings.webconfig["Listener:Address"] + "any/page").Result; return true; }
+            catch (AggregateException) { return false; }
+        });
         Assert.Contains("Welcome to my web server!", page);
     }
 
