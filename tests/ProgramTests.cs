@@ -34,6 +34,8 @@ public class ProgramTests : IDisposable
 
     T OnUi<T>(Func<T> func) => (T)main.Invoke(func);
 
+    void OnUi(Action action) => main.Invoke(action);
+
     static void Until(Func<bool> done, int seconds = 30)
     {
         var end = DateTime.Now.AddSeconds(seconds);
@@ -48,7 +50,7 @@ public class ProgramTests : IDisposable
     {
         if (thread != null && thread.IsAlive && main != null)
         {
-            OnUi(() => { main.Exit(); return 0; });
+            OnUi(() => main.Exit());
             thread.Join(10000);
         }
     }
@@ -118,7 +120,7 @@ public class ProgramTests : IDisposable
     public void MinimizedFromThePageMinimizesTheWindow()
     {
         var winform = new MainForm(Start());
-        OnUi(() => { winform.Minimized(); return 0; });
+        OnUi(() => winform.Minimized());
         Until(() => OnUi(() => main.WindowState) == FormWindowState.Minimized);
     }
 
@@ -126,7 +128,7 @@ public class ProgramTests : IDisposable
     public void ExitFromThePageEndsTheProgram()
     {
         var winform = new MainForm(Start());
-        OnUi(() => { winform.Exit(); return 0; });
+        OnUi(() => winform.Exit());
         Assert.True(thread.Join(10000));
     }
 }
