@@ -42,12 +42,13 @@ namespace LanriZo.Play.Win
             webview = new WebView2();
             webview.Source = new Uri(playurl);
             webview.Dock = DockStyle.Fill;//自动对齐父窗口模式，fill为两个方向的对齐
+            // Added first: CoreWebView2 is created only once the control has a handle.
+            Controls.Add(webview);
             // Waits until CoreWebView2 exists, so the permission handler below is attached only
             // after that.
             await AddHostObjectAsync("winform", new MainForm(this));
             
             webview.CoreWebView2.PermissionRequested += CoreWebView2_PermissionRequested;
-            Controls.Add(webview);
         }
 
 
@@ -82,7 +83,7 @@ namespace LanriZo.Play.Win
         /// </summary>
         /// <param name="action"></param>
         /// <returns></returns>
-        private async Task WebViewHandle(Action action)
+        private async Task WebViewHandle(Func<Task> action)
         {
             // Polls every 500 ms until the core exists, waits another 500 ms, then re-enters once
             // to run the action.
@@ -97,13 +98,13 @@ namespace LanriZo.Play.Win
                 return;
             }
 
-            // Both branches run the action on the calling thread.
+            // Both branches run the action on the calling thread, and wait for it.
             if (this.InvokeRequired)
             {
-                action.Invoke();
+                await action.Invoke();
                 return;
             }
-            action.Invoke();
+            await action.Invoke();
         }
 
         #region
@@ -256,9 +257,10 @@ namespace LanriZo.Play.Win
                 {
                     Notify.SendText(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " SignalR重连中：" + error.Message + "\r\n" + error.Source);
                     // Waits 0 to 4 seconds, since the upper bound of Next is exclusive, then
-                    // starts again.
+                    // starts again if the automatic reconnect has stopped.
                     await Task.Delay(new Random().Next(0, 5) * 1000);
-                    await hubConnection.StartAsync();
+                    if (hubConnection.State == HubConnectionState.Disconnected)
+                        await hubConnection.StartAsync();
                 };
                 hubConnection.Reconnected += async cid =>
                 {

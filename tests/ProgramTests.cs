@@ -1,6 +1,7 @@
 using LanriZo.Play.Win;
 using Microsoft.Web.WebView2.WinForms;
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -15,19 +16,30 @@ public class ProgramTests : IDisposable
 {
     static readonly HttpClient http = new HttpClient();
     static readonly string bucket = Path.GetFullPath("../../../../stubs/Server/bucket/live");
+    // One UI thread runs every start in turn: Mono posts each await's continuation to the first UI thread.
+    static readonly BlockingCollection<Action> ui = StartUiThread();
     StringWriter output = new StringWriter();
-    Thread thread;
+    Task ended;
     Main main;
+
+    static BlockingCollection<Action> StartUiThread()
+    {
+        var queue = new BlockingCollection<Action>();
+        var thread = new Thread(() => { foreach (var run in queue.GetConsumingEnumerable()) run(); });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.IsBackground = true;
+        thread.Start();
+        return queue;
+    }
 
     Main Start()
     {
         Console.SetOut(TextWriter.Synchronized(output));
         // Mono maps the backslashes of Main's file paths, not those of its folders.
         Directory.CreateDirectory("site/images");
-        thread = new Thread(() => typeof(Main).Assembly.EntryPoint.Invoke(null, null));
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.IsBackground = true;
-        thread.Start();
+        var end = new TaskCompletionSource<bool>();
+        ended = end.Task;
+        ui.Add(() => { try { typeof(Main).Assembly.EntryPoint.Invoke(null, null); } finally { end.SetResult(true); } });
         Until(() => (main = Application.OpenForms.OfType<Main>().FirstOrDefault()) != null && main.IsHandleCreated);
         return main;
     }
@@ -48,10 +60,10 @@ public class ProgramTests : IDisposable
 
     public void Dispose()
     {
-        if (thread != null && thread.IsAlive && main != null)
+        if (ended != null && !ended.IsCompleted && main != null)
         {
             OnUi(() => main.Exit());
-            thread.Join(10000);
+            ended.Wait(10000);
         }
     }
 
@@ -129,6 +141,6 @@ public class ProgramTests : IDisposable
     {
         var winform = new MainForm(Start());
         OnUi(() => winform.Exit());
-        Assert.True(thread.Join(10000));
+        Assert.True(ended.Wait(10000));
     }
 }

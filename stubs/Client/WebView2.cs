@@ -1,6 +1,6 @@
 // Stand-in for the Microsoft.Web.WebView2 package: a browser runtime that does not run on Linux or Mono.
-// It loads no page. Setting Source makes CoreWebView2 available at once, where the browser would start;
-// scripts and host object names are written to standard output.
+// It loads no page. Setting Source makes CoreWebView2 available where the browser would start, once the
+// control has a handle; scripts and host object names are written to standard output.
 using Microsoft.Web.WebView2.Core;
 using System;
 using System.Threading.Tasks;
@@ -15,7 +15,13 @@ namespace Microsoft.Web.WebView2.WinForms
         public Uri Source
         {
             get { return source; }
-            set { source = value; CoreWebView2 = new CoreWebView2(); }
+            set { source = value; if (IsHandleCreated) CoreWebView2 = new CoreWebView2(); }
+        }
+
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            if (source != null) CoreWebView2 = new CoreWebView2();
         }
 
         public CoreWebView2 CoreWebView2 { get; private set; }
