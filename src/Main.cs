@@ -66,12 +66,12 @@ namespace LanriZo.Play.Win
         /// </summary>
         /// <typeparam name="T"></typeparam>
         /// <param name="name"></param>
-        /// <param name="rwaObject"></param>
-        public async Task AddHostObjectAsync<T>(string name, T rwaObject)
+        /// <param name="rawObject"></param>
+        public async Task AddHostObjectAsync<T>(string name, T rawObject)
         {
             await WebViewHandle(async() =>
             {
-                webview.CoreWebView2.AddHostObjectToScript(name, rwaObject);
+                webview.CoreWebView2.AddHostObjectToScript(name, rawObject);
                 // The page must define regWinform(). It is called after registration so the page
                 // can pick up the "winform" object.
                 await webview.ExecuteScriptAsync("regWinform()"); 
