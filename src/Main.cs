@@ -183,14 +183,12 @@ namespace LanriZo.Play.Win
                 {
                     // Blocks until a request arrives, so requests are served one at a time.
                     HttpListenerContext context = listener.GetContext();
-                    HttpListenerRequest request = context.Request;
 
                     HttpListenerResponse response = context.Response;
 
                     // 构建响应文本
-                    string responseString = "";
                     // Every path gets this same fixed page.
-                    responseString = "<html><title>My Web Server</title></head><body><h1>Welcome to my web server!</h1></body></html>";
+                    string responseString = "<html><title>My Web Server</title></head><body><h1>Welcome to my web server!</h1></body></html>";
 
                     // 设置响应内容并发逻辑
                     byte[] buffer = System.Text.Encoding.UTF8.GetBytes(responseString);
